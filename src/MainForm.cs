@@ -27,14 +27,14 @@ namespace FB2Toolbox
         const string Cyrillic = "абвгдеёжзийклмнопрстуфхцчшщъыьэюя";
         static readonly string[] Latin = "a b v g d e yo zh z i y k l m n o p r s t u f kh ts ch sh shch  y  e yu ya".Split(' ');
 
-        internal readonly ListView list = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };
+        internal readonly ListView list = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false };
         internal readonly TextBox log = new TextBox { Dock = DockStyle.Bottom, Height = 150, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
         internal readonly ToolStripStatusLabel status = new ToolStripStatusLabel(Ready);
-        readonly ToolStripProgressBar progress = new ToolStripProgressBar();
-        readonly ToolStripTextBox templateBox = new ToolStripTextBox { Text = "{AuthorLastName} {AuthorFirstNameI}. - {Title}", Width = 250 };
-        readonly ToolStripTextBox commandBox = new ToolStripTextBox();
-        readonly ToolStripComboBox fieldBox = new ToolStripComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
-        readonly ToolStripTextBox valueBox = new ToolStripTextBox();
+        readonly ToolStripProgressBar progress = new ToolStripProgressBar { Step = 1 };
+        readonly TextBox templateBox = new TextBox { Text = "{AuthorLastName} {AuthorFirstNameI}. - {Title}", Width = 250 };
+        readonly TextBox commandBox = new TextBox();
+        readonly ComboBox fieldBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        readonly TextBox valueBox = new TextBox();
         readonly ToolStripMenuItem translit = new ToolStripMenuItem(TranslitMenuText) { CheckOnClick = true };
         internal bool stopRequested;
         internal Func<string, bool> Ask = text => MessageBox.Show(text, ConfirmationCaption, MessageBoxButtons.YesNo) == DialogResult.Yes;
@@ -78,13 +78,14 @@ namespace FB2Toolbox
             Command(books, RenameZIPtoFB2ZIP, null, RenameZip);
             books.DropDownItems.Add(translit);
             Command(books, "Set field", null, rows => EditField(rows, (DescriptionElements)fieldBox.SelectedItem, valueBox.Text));
-            menu.Items.AddRange(new ToolStripItem[]
+            var boxes = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
+            boxes.Controls.AddRange(new Control[]
             {
-                new ToolStripLabel("Template:"), templateBox, new ToolStripLabel("Command:"), commandBox, new ToolStripLabel("Field:"), fieldBox, valueBox
+                new Label { Text = "Template:" }, templateBox, new Label { Text = "Command:" }, commandBox, new Label { Text = "Field:" }, fieldBox, valueBox
             });
             var strip = new StatusStrip();
             strip.Items.AddRange(new ToolStripItem[] { status, progress });
-            Controls.AddRange(new Control[] { list, log, strip, menu });
+            Controls.AddRange(new Control[] { list, log, strip, boxes, menu });
             MainMenuStrip = menu;
         }
 
@@ -120,7 +121,7 @@ namespace FB2Toolbox
                 }
                 stopRequested = false;
                 job(item);
-                progress.Value++;
+                progress.PerformStep();
             }
             progress.Value = 0;
             status.Text = string.Format(StatusBarFilesCount, list.Items.Count);
@@ -320,7 +321,7 @@ namespace FB2Toolbox
 
         internal void Extract(IList<ListViewItem> rows) => Zip(rows, true, ProgressExtractFile, ProgressExtractFileAlreadyExtracted, ProgressExtractFileError);
 
-        // Compresses plain books or extracts zipped ones, and removes the file it started from.
+        // Removes the file it started from.
         void Zip(IList<ListViewItem> rows, bool extract, string done, string skip, string error) => Batch(rows, row =>
         {
             if (IsZip(row.Text) != extract)
