@@ -13,7 +13,7 @@ namespace FB2Toolbox.Tests
     public class MainFormTests : IDisposable
     {
         const string Tolstoy = "<genre>prose</genre><author><last-name>Толстой</last-name></author><book-title>Война и мир</book-title>";
-        readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "out")).Parent.FullName;
+        readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "out", "deep")).Parent.Parent.FullName;
         readonly MainForm form = new MainForm { Ask = text => true };
 
         public void Dispose()
@@ -71,7 +71,7 @@ namespace FB2Toolbox.Tests
         public void AddFolderScansSubfolders()
         {
             Book("a.fb2");
-            Book("out/b.fb2.zip");
+            Book("out/deep/b.fb2.zip");
             form.AddFolder(dir);
             Assert.Equal(2, form.list.Items.Count);
             Assert.True(Logged(ParseFileListLoad, 2));
